@@ -184,13 +184,14 @@ namespace CompositionRoot
 							.Where(assemblyName => IsPathContainsUi(dll) || IsUiAssembly(assemblyName!))
 							.Tap(assemblyName => _uiAssemblies.GetValueOrNone(assemblyName.Name!)	
 								.IfNone(() => { _uiAssemblies[assemblyName.Name!] = (assemblyName.Version!, dll); })
-								.Where(existing => existing.Version < assemblyName.Version)
+								.Where(existing => existing.Version != assemblyName.Version)
 								.Tap(existing =>
 								{
-									// Equal or older versions are filtered out above, so the first
-									// copy found wins ties. Which copy that is depends on file
-									// enumeration order.
-									_uiAssemblies[assemblyName.Name!] = (assemblyName.Version!, dll);
+									// Equal versions are filtered out above, so the first copy
+									// found wins ties. Which copy that is depends on file
+									// enumeration order. An older copy is logged, not recorded.
+									if (existing.Version < assemblyName.Version)
+										_uiAssemblies[assemblyName.Name!] = (assemblyName.Version!, dll);
 									// A newer copy always replaces the recorded one; the
 									// major-version check only selects which log message is
 									// written, so a major mismatch is reported but does not block
