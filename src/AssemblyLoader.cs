@@ -112,12 +112,12 @@ namespace CompositionRoot
 			Some(Unit.Default)
 				.Where(_ => Directory.Exists(folderName))
 				.Map(_ => Directory.EnumerateFiles(folderName, "*.dll", SearchOption.AllDirectories))
-				.Tap(directories =>
+				.Tap(dllFiles =>
 				{
 					// Each file is handled in order, and a plugin that appears before a UI library
 					// in the enumeration is loaded before that library is recorded in
 					// _uiAssemblies.
-					directories.ForEach(dll =>
+					dllFiles.ForEach(dll =>
 					{
 						Some(Unit.Default)
 							.Tap(_ =>
