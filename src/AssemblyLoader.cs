@@ -181,7 +181,7 @@ namespace CompositionRoot
 						// ".Messages" that contains "Controls").
 						ReadAssemblyNameFromFile(reader)
 							.Where(assemblyName => !IsContractAssembly(assemblyName.Name!))
-							.Where(assemblyName => IsPathContainsUi(dll) || IsUiAssembly(assemblyName!))
+							.Where(assemblyName => IsPathContainsUi(dll) || IsUiAssembly(assemblyName))
 							.Tap(assemblyName => _uiAssemblies.GetValueOrNone(assemblyName.Name!)	
 								.IfNone(() => { _uiAssemblies[assemblyName.Name!] = (assemblyName.Version!, dll); })
 								.Where(existing => existing.Version != assemblyName.Version)
@@ -232,8 +232,8 @@ namespace CompositionRoot
 		private static Option<AssemblyName> ReadAssemblyNameFromFile(PEReader peReader) =>
 			peReader.GetMetadataReader().AsOption()
 			.Bind(reader =>
-				Some((reader.GetAssemblyDefinition(), (string?)null, (Version?)null, (string?)null))
-				.Map(tuple => (def: tuple.Item1, name: reader.GetString(tuple.Item1.Name), version: tuple.Item1.Version, culture: tuple.Item1.Culture.IsNil ? null : reader.GetString(tuple.Item1.Culture)))
+				Some(reader.GetAssemblyDefinition())
+				.Map(def => (def, name: reader.GetString(def.Name), version: def.Version, culture: def.Culture.IsNil ? null : reader.GetString(def.Culture)))
 				.Map(tuple => (tuple.def, tuple.name, tuple.version, tuple.culture, asmName: new AssemblyName(tuple.name) { Version = tuple.version, CultureName = tuple.culture }))
 				.If(tuple => !tuple.def.PublicKey.IsNil, tuple =>
 				{

@@ -14,7 +14,7 @@ public class PluginLoadContext : AssemblyLoadContext
     private readonly Func<string, Assembly?> _getLoadedAssembly;
     private FList<AssemblyDependencyResolver> _resolvers = FList.Empty;
 
-    public PluginLoadContext(string name, Func<string, FunctionalProgramming.Option<string>> getUiAssemblyPath, ISyncAgent<LogMessage> logAgent)
+    public PluginLoadContext(string name, Func<string, Option<string>> getUiAssemblyPath, ISyncAgent<LogMessage> logAgent)
         : base(name, isCollectible: false)
     {
         if (string.IsNullOrWhiteSpace(name))
